@@ -19,7 +19,9 @@ public class LauncherTests
         string folder = Installed(true);
         using (Process launcher = Programs.Mono(Path.Combine(folder, "UninstallLauncher.exe"), "", new ProcessStartInfo { WorkingDirectory = Path.GetTempPath() }))
         {
-            launcher.WaitForExit();
+            bool exited = launcher.WaitForExit(30000);
+            if (!exited) launcher.Kill();
+            Assert.True(exited);
             Assert.Equal(0, launcher.ExitCode);
         }
         string started = Path.Combine(folder, "unins000.started");

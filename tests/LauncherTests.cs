@@ -31,11 +31,12 @@ public class LauncherTests
 
     static string Xdotool(string arguments)
     {
-        using (Process xdotool = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+        using (Process xdotool = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
         {
             string output = xdotool.StandardOutput.ReadToEnd();
+            string error = xdotool.StandardError.ReadToEnd();
             xdotool.WaitForExit();
-            Assert.Equal(0, xdotool.ExitCode);
+            Assert.True(xdotool.ExitCode == 0, "xdotool " + arguments + ": " + error);
             return output.Split('\n')[0];
         }
     }
@@ -47,7 +48,7 @@ public class LauncherTests
         string folder = Installed(false);
         using (Process launcher = Programs.Mono(Path.Combine(folder, "UninstallLauncher.exe"), ""))
         {
-            string window = Xdotool("search --sync --name \"Uninstall Dravira AI Stylize Studio - Cross Platform\"");
+            string window = Xdotool("search --sync --onlyvisible --name \"Uninstall Dravira AI Stylize Studio - Cross Platform\"");
             Assert.False(launcher.HasExited);
             Xdotool("windowfocus --sync " + window + " key Return");
             Assert.True(launcher.WaitForExit(30000));

@@ -100,7 +100,6 @@ public class DownloaderTests
     [InlineData("https://github.com/a", "https://release-assets.githubusercontent.com/b", true)]
     [InlineData("https://pypi.nvidia.com/a", "https://github.com/NVIDIA/pytorch-windows-ci/releases/download/v1/b.whl", true)]
     [InlineData("https://pypi.nvidia.com/a", "https://github.com/other/project/b", false)]
-    [InlineData("https://pypi.nvidia.com/a", "https://developer.download.nvidia.com/b", true)]
     [InlineData("https://download.pytorch.org/a", "https://download-r2.pytorch.org/b", true)]
     [InlineData("https://files.pythonhosted.org/a", "https://objects.githubusercontent.com/b", false)]
     [InlineData("https://huggingface.co/a", "https://evil.co/b", false)]

@@ -15,8 +15,7 @@ internal static class UninstallLauncher
             string appDir = AppDomain.CurrentDomain.BaseDirectory;
             string uninstaller = Path.Combine(appDir, "unins000.exe");
 
-            bool uninstallerExists = File.Exists(uninstaller);
-            if (!uninstallerExists)
+            if (!File.Exists(uninstaller))
             {
                 throw new FileNotFoundException(
                     "The installed uninstaller is missing. " +

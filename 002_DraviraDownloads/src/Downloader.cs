@@ -37,7 +37,7 @@ namespace Dravira.Downloads {
   /// Standard input reaching end of stream, or failing, is taken as the parent having exited. The
   /// reader runs only when a parent id is given.
   /// </summary>
-  public Downloader(Job job,Func<HttpMessageHandler> factory,Action<string> output){this.job=job;this.factory=factory;this.output=output;if(job.parentId>0){Task.Run(()=>{try{while((Console.In.ReadLine())!=null){}}finally{Interlocked.Exchange(ref ownerClosed,1);}});}}
+  public Downloader(Job job,Func<HttpMessageHandler> factory,Action<string> output){this.job=job;this.factory=factory;this.output=output;if(job.parentId>0){Task.Run(()=>{try{while(Console.In.ReadLine()!=null){}}finally{Interlocked.Exchange(ref ownerClosed,1);}});}}
   public static HttpMessageHandler Network(){return new HttpClientHandler{AllowAutoRedirect=false,AutomaticDecompression=DecompressionMethods.None};}
   /// <summary>
   /// Rejects a handle whose file has more than one hard link, or whose final path differs from the
@@ -55,7 +55,7 @@ namespace Dravira.Downloads {
   /// Checks the path and every ancestor up to the root, so a reparse point anywhere on the chain is
   /// refused. Components that do not exist yet are skipped.
   /// </summary>
-  static void Safe(string file){for(string current=Path.GetFullPath(file);!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current)){if((File.Exists(Native(current))||Directory.Exists(Native(current)))&&((FileAttributes)File.GetAttributes(Native(current))&FileAttributes.ReparsePoint)!=0)throw Fail("DOWNLOAD-REPARSE-PATH");}}
+  static void Safe(string file){for(string current=Path.GetFullPath(file);!string.IsNullOrEmpty(current);current=Path.GetDirectoryName(current)){if((File.Exists(Native(current))||Directory.Exists(Native(current)))&&(File.GetAttributes(Native(current))&FileAttributes.ReparsePoint)!=0)throw Fail("DOWNLOAD-REPARSE-PATH");}}
   /// <summary>
   /// Windows drops trailing dots and spaces and treats colons as stream or drive syntax, so such
   /// components are refused. With root C:\dl\ trimmed to C:\dl, the target must begin with C:\dl\;

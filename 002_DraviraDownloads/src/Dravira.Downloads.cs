@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Web.Script.Serialization;
 
 namespace Dravira.Downloads
 {
